@@ -539,15 +539,15 @@ namespace ZenviNo
 
             using (new HDevDisposeHelper())
             {
-                // Row offset equals distance·tan/√(1+tan²), which is distance·|sin| with the sign
-                // of tan.
-                hv_roiX1 = row + hv_distance * paramsphi / ((1 + paramsphi * paramsphi).TupleSqrt());
+                // Rows point down, so the row offset is -distance·tan/√(1+tan²), which is
+                // -distance·|sin| with the sign of tan.
+                hv_roiX1 = row - hv_distance * paramsphi / ((1 + paramsphi * paramsphi).TupleSqrt());
 
             }
 
             using (new HDevDisposeHelper())
             {
-                hv_roiX2 = row - hv_distance * paramsphi / ((1 + paramsphi * paramsphi).TupleSqrt());
+                hv_roiX2 = row + hv_distance * paramsphi / ((1 + paramsphi * paramsphi).TupleSqrt());
 
             }
 
