@@ -17,18 +17,18 @@ namespace QT.HQT.QT_Height
             instance == null || instance.IsDisposed ? instance = new UI_Heightmeasure() : instance;
 
         private Heightmeasure module;
-        public LinkControl linkControls1 = new LinkControl { DataType = DataType.Image };
-        public LinkControl linkControls2 = new LinkControl { DataType = DataType.RegionList };
-        public LinkControl linkControls3 = new LinkControl { DataType = DataType.RegionList };
+        public LinkControl linkControls1 = new LinkControl { DataType = DataType.Image, Width = 220 };
+        public LinkControl linkControls2 = new LinkControl { DataType = DataType.RegionList, Width = 220 };
+        public LinkControl linkControls3 = new LinkControl { DataType = DataType.RegionList, Width = 220 };
         public HWindow_Final hWindow_Final1 = new HWindow_Final { Dock = DockStyle.Fill };
         public ComboBox cComboBox1 = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         public ComboBox cComboBox2 = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
-        public FlowLayoutPanel panel16 = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown };
+        public FlowLayoutPanel panel16 = new FlowLayoutPanel { Size = new Size(210, 60) };
         public CheckBox cCheckPanel = new CheckBox { Text = "拟合基准平面", AutoSize = true };
-        public CheckBox cCheckBoxM = new CheckBox { Text = "m 为百分比", AutoSize = true };
-        public CheckBox cCheckBoxN = new CheckBox { Text = "n 为百分比", AutoSize = true };
-        public NumberBox NumericUpM = new NumberBox { Maximum = 100000 };
-        public NumberBox NumericUpN = new NumberBox { Maximum = 100000 };
+        public CheckBox cCheckBoxM = new CheckBox { Text = "m 为百分比", Width = 120 };
+        public CheckBox cCheckBoxN = new CheckBox { Text = "n 为百分比", Width = 120 };
+        public NumberBox NumericUpM = new NumberBox { Maximum = 100000, Width = 70 };
+        public NumberBox NumericUpN = new NumberBox { Maximum = 100000, Width = 70 };
         public ResultBox ROI1Height = new ResultBox { AutoSize = true };
         public ResultBox ROI2Height = new ResultBox { AutoSize = true };
         public ResultBox ROIsubHeight = new ResultBox { AutoSize = true };
@@ -37,7 +37,8 @@ namespace QT.HQT.QT_Height
         {
             Text = "高度测量";
             ClientSize = new Size(900, 500);
-            var table = new TableLayoutPanel { Dock = DockStyle.Left, Width = 330, ColumnCount = 2, AutoScroll = true };
+            var left = new Panel { Dock = DockStyle.Left, Width = 330, AutoScroll = true };
+            var table = new TableLayoutPanel { AutoSize = true, ColumnCount = 2 };
             void Row(string label, Control control)
             {
                 table.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
@@ -57,7 +58,8 @@ namespace QT.HQT.QT_Height
             Row("ROI2高度", ROI2Height);
             Row("断差", ROIsubHeight);
             Controls.Add(hWindow_Final1);
-            Controls.Add(table);
+            left.Controls.Add(table);
+            Controls.Add(left);
 
             // A link is written only when the user changed the box (Modified), so a module's
             // constructor that sets linkControls1.Text leaves the module shown here as it is.
