@@ -4,6 +4,7 @@ using Halcon_Vision;
 using HalconDotNet;
 using Kintai.VisionCore;
 using QT.HQT.QT_Height;
+using QT.HWindowsControl.DrawControl;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -19,7 +20,7 @@ class Source : ToolBase
     public override bool ExeModule() => true;
 }
 
-static class Program
+public static class Program
 {
     static double[] Numbers(string text) =>
         text.Split(new[] { ' ', '\t', ',' }, StringSplitOptions.RemoveEmptyEntries)
@@ -29,6 +30,41 @@ static class Program
         value is HPose pose ? ((HTuple)pose).ToString()
         : value is IEnumerable list && !(value is string) ? "[" + string.Join(", ", list.Cast<object>().Select(Show)) + "]"
         : Convert.ToString(value, CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// A job whose source module outputs the image and the ROI lists, selected in the tool tree;
+    /// Heightmeasure created in it, the form opened on it, and the ROIs picked by the user (no
+    /// ROI1 link when there are no ROI1 regions).
+    /// </summary>
+    public static (Cthread job, Heightmeasure module) Join(string jobName, HImageEX image, List<HRegion> roi1, List<HRegion> roi2)
+    {
+        var job = new Cthread(jobName);
+        var source = new Source();
+        source.ModuleParam.ModuleName = "图像源";
+        source.AddOutPutParam("高度图", DataType.Image.ToString(), image);
+        source.AddOutPutParam("ROI1区域", DataType.RegionList.ToString(), roi1);
+        source.AddOutPutParam("ROI2区域", DataType.RegionList.ToString(), roi2);
+        job.ToolList.Add(source);
+        var tree = UI_Tool.M_instance.jobView;
+        tree.SelectedNode = tree.Nodes.Add(job.jobName);
+
+        var module = new Heightmeasure();
+        module.ModuleParam.ModuleName = "高度测量1";
+        job.ToolList.Add(module);
+        var form = UI_Heightmeasure.Instance;
+        form.ShowModule(module);
+        if (roi1.Count > 0)
+            Pick(form.linkControls2, "图像源.ROI1区域");
+        Pick(form.linkControls3, "图像源.ROI2区域");
+        return (job, module);
+    }
+
+    /// <summary>The user's pick in a link box.</summary>
+    public static void Pick(LinkControl box, string link)
+    {
+        box.Text = link;
+        box.Modified = true;
+    }
 
     static int Main(string[] args)
     {
@@ -58,35 +94,12 @@ static class Program
             for (int c = 0; c < rows[r].Length; c++)
                 image.SetGrayval(r, c, rows[r][c]);
 
-        var job = new Cthread("流程1");
-        var source = new Source();
-        source.ModuleParam.ModuleName = "图像源";
-        source.AddOutPutParam("高度图", DataType.Image.ToString(), image);
-        source.AddOutPutParam("ROI1区域", DataType.RegionList.ToString(), rois["--roi1"]);
-        source.AddOutPutParam("ROI2区域", DataType.RegionList.ToString(), rois["--roi2"]);
-        job.ToolList.Add(source);
-        var tree = UI_Tool.M_instance.jobView;
-        tree.SelectedNode = tree.Nodes.Add(job.jobName);
-
-        var module = new Heightmeasure();
-        module.ModuleParam.ModuleName = "高度测量1";
-        job.ToolList.Add(module);
-        var form = UI_Heightmeasure.Instance;
-        form.ShowModule(module);
-        // The user picks the ROI links in the form.
-        if (rois["--roi1"].Count > 0)
-        {
-            form.linkControls2.Text = "图像源.ROI1区域";
-            form.linkControls2.Modified = true;
-        }
-        form.linkControls3.Text = "图像源.ROI2区域";
-        form.linkControls3.Modified = true;
-
+        var (job, module) = Join("流程1", image, rois["--roi1"], rois["--roi2"]);
         bool ok = job.Run();
         foreach (var output in module.OutPuts)
             Console.WriteLine(output.Key + ": " + Show(output.Value.Value));
         if (args.Contains("--show"))
-            Application.Run(form);
+            Application.Run(UI_Heightmeasure.Instance);
         return ok ? 0 : 1;
     }
 }

@@ -9,18 +9,12 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 using ZenviNo;
-using ZenviNo.VisionForm.UI_DorpMenu;
 
 // The form and the tool tree are single instances.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class HeightmeasureTests
 {
-    class Source : ToolBase
-    {
-        public override bool ExeModule() => true;
-    }
-
     static int jobs;
     static UI_Heightmeasure Form => UI_Heightmeasure.Instance;
 
@@ -49,35 +43,11 @@ public class HeightmeasureTests
         return image;
     }
 
-    // As the vision program joins the module: a job with a source module, selected in the tool
-    // tree, the module created in it, the form opened on it and the ROIs picked by the user.
-    static (Cthread, Heightmeasure) Job(HImageEX image, bool linkRoi1 = true, double phi = 0, bool roi2 = true)
-    {
-        var job = new Cthread("流程" + ++jobs);
-        var source = new Source();
-        source.ModuleParam.ModuleName = "图像源";
-        source.AddOutPutParam("高度图", DataType.Image.ToString(), image);
-        source.AddOutPutParam("ROI1区域", DataType.RegionList.ToString(), new List<HRegion> { Rectangle(50, 40, 0, 20, 20) });
-        source.AddOutPutParam("ROI2区域", DataType.RegionList.ToString(),
+    // As the example joins the module, in a job of its own.
+    static (Cthread, Heightmeasure) Job(HImageEX image, bool linkRoi1 = true, double phi = 0, bool roi2 = true) =>
+        Program.Join("流程" + ++jobs, image,
+            linkRoi1 ? new List<HRegion> { Rectangle(50, 40, 0, 20, 20) } : new List<HRegion>(),
             roi2 ? new List<HRegion> { Rectangle(50, 130, phi, 40, 8) } : new List<HRegion>());
-        job.ToolList.Add(source);
-        var tree = UI_Tool.M_instance.jobView;
-        tree.SelectedNode = tree.Nodes.Add(job.jobName);
-        var module = new Heightmeasure();
-        module.ModuleParam.ModuleName = "高度测量";
-        job.ToolList.Add(module);
-        Form.ShowModule(module);
-        if (linkRoi1)
-            Pick(Form.linkControls2, "图像源.ROI1区域");
-        Pick(Form.linkControls3, "图像源.ROI2区域");
-        return (job, module);
-    }
-
-    static void Pick(LinkControl box, string link)
-    {
-        box.Text = link;
-        box.Modified = true;
-    }
 
     static object Output(Heightmeasure module, string name) => module.OutPuts[name].Value;
 
@@ -140,7 +110,7 @@ public class HeightmeasureTests
         Form.cCheckBoxN.Checked = true;
         Form.NumericUpM.Value = 7;
         Form.NumericUpN.Value = 9;
-        Pick(Form.linkControls2, "图像源.其他");
+        Program.Pick(Form.linkControls2, "图像源.其他");
         Assert.Equal(ModelSelect.Avg, module.model);
         Assert.Equal(DataSelect.ALL, module.select);
         Assert.False(Form.panel16.Visible);
@@ -168,7 +138,7 @@ public class HeightmeasureTests
         Assert.Contains("输入图像不是高度图", Console(() => Assert.False(module.Getdata())));
 
         (_, module) = Job(Heights(0));
-        Pick(Form.linkControls2, "图像源.不存在");
+        Program.Pick(Form.linkControls2, "图像源.不存在");
         Assert.Contains("链接模块不存在", Console(() => Assert.True(module.Getdata())));
         Assert.Null(module.Linkstring2);
     }
@@ -184,7 +154,7 @@ public class HeightmeasureTests
         Assert.Equal(0.0, Output(module, "ROI1高度结果"));
         Assert.Equal("4.999", Output(module, "断差结果"));
         Assert.IsType<HPose>(Output(module, "平面拟合姿态"));
-        Assert.True(job.ResultsDic.ContainsKey("高度测量"));
+        Assert.True(job.ResultsDic.ContainsKey("高度测量1"));
         Assert.Equal("4.999", Form.ROIsubHeight.TextStr);
     }
 
