@@ -482,7 +482,7 @@ namespace ZenviNo
         /// Samples a 20 x 20 pixel rotated rectangle centred at (hv_roiX1, hv_roiY1), using the
         /// h_Phi left by the last countROIxy call, so countROIxy must run first. Each sample is
         /// evaluated as a*x + b*y + c*z - d against the fitted plane parameters, and the samples
-        /// are then reduced by EVConvert_DataFiltering.
+        /// are then reduced by EVConvert_DataFiltering; if that fails, it throws and the run fails.
         /// </summary>
         private double valueheight(HTuple hv_roiX1, HTuple hv_roiY1, HTuple ParamValue,
             HImage X, HImage Y, HImage Z)
@@ -512,6 +512,8 @@ namespace ZenviNo
             double tempdata = 0;
             bool returnFlag = EVConvert_DataFiltering(resultsTemp,  out tempdata);
             
+            if (!returnFlag)
+                throw new Exception("筛选失败");
             offset = tempdata;
             return offset;
         }
@@ -584,6 +586,7 @@ namespace ZenviNo
                     UI_Out.M_instance.Output("获取参数有误", Color.Red);
                     return false;
                 }
+                this.h_ObjectModel3D?.Dispose();
                 this.h_ObjectModel3D = new HObjectModel3D();
                 this.commonResult = new CommonResult();
                 if (this.intputImage == null)
@@ -690,7 +693,7 @@ namespace ZenviNo
                         HImage tempImageY = ImageSurface1.ScaleImage(yResolution, 0);
                         HImage tempImageZ = gainImg.ScaleImage(zResolution, 0);
                         h_ObjectModel3D.XyzToObjectModel3d(tempImageX, tempImageY, tempImageZ);
-                        HObjectModel3D h_ObjectModel3D1 = h_ObjectModel3D.SelectPointsObjectModel3d("point_coord_z", h_min, h_max);
+                        HObjectModel3D h_ObjectModel3D1 = h_ObjectModel3D.SelectPointsObjectModel3d("point_coord_z", h_min * zResolution, h_max * zResolution);
 
                         HImage xReduceImage = tempImageX.ReduceDomain(unionregion1);
                         HImage yReduceImage = tempImageY.ReduceDomain(unionregion1);
@@ -756,12 +759,12 @@ namespace ZenviNo
                         for (int i = 0; i < this.Listregion2.Count; i++)
                         {
                             unionregion2 = unionregion2.Union2(this.Listregion2[i]);
-                            // After the loop, h_mean2 holds the value of the last ROI2 region, not
-                            // the average of all regions.
                             h_mean2 = ImageGaoduScale.Intensity(this.Listregion2[i], out h_deviation2);
                             h_meanlist2.Add(h_mean2);
                             h_deviationlist2.Add(h_deviation2);
                         }
+                        // The ROI2 height is the average over all ROI2 regions, as with a datum plane.
+                        h_mean2 = h_meanlist2.Average();
                     }
 
 
@@ -776,6 +779,7 @@ namespace ZenviNo
                         h_meanlist2.Add(h_mean2);
                         h_deviationlist2.Add(h_deviation2);
                     }
+                    h_mean2 = h_meanlist2.Average();
                 }
                 if (UI_Heightmeasure.Instance.Visible)
                 {
@@ -785,9 +789,7 @@ namespace ZenviNo
                 }
                 base.AddOutPutParam("ROI1高度结果", DataType.Double.ToString(), this.h_mean1);
                 base.AddOutPutParam("ROI2高度结果", DataType.Double.ToString(), this.h_mean2);
-                // The step height is published as a formatted string with three decimals, not as a
-                // double, even though the declared type is Double.
-                base.AddOutPutParam("断差结果", DataType.Double.ToString(), (this.h_mean2 - this.h_mean1).ToString("0.000"));
+                base.AddOutPutParam("断差结果", DataType.Double.ToString(), this.h_mean2 - this.h_mean1);
                 base.AddOutPutParam("ROI2高度数组", DataType.DoubleList.ToString(), h_meanlist2);
                 base.AddOutPutParam("ROI2标准差数组", DataType.DoubleList.ToString(), h_deviationlist2);
                 base.AddOutPutParam("模块运行状态", DataType.Bool.ToString(), true);

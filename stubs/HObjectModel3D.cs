@@ -18,6 +18,9 @@ namespace HalconDotNet
         private HObjectModel3D With(IEnumerable<double[]> p) =>
             new HObjectModel3D { points = p.ToList(), width = width, height = height };
 
+        /// <summary>Releases the points.</summary>
+        public void Dispose() => points.Clear();
+
         /// <summary>A point for each pixel in all three domains.</summary>
         public void XyzToObjectModel3d(HImage x, HImage y, HImage z)
         {

@@ -43,11 +43,12 @@ public class HeightmeasureTests
         return image;
     }
 
-    // As the example joins the module, in a job of its own.
-    static (Cthread, Heightmeasure) Job(HImageEX image, bool linkRoi1 = true, double phi = 0, bool roi2 = true) =>
+    // As the example joins the module, in a job of its own. The first roi2 ROI2 regions of: the
+    // strip, a patch of the base around (85, 130).
+    static (Cthread, Heightmeasure) Job(HImageEX image, bool linkRoi1 = true, double phi = 0, int roi2 = 1) =>
         Program.Join("流程" + ++jobs, image,
             linkRoi1 ? new List<HRegion> { Rectangle(50, 40, 0, 20, 20) } : new List<HRegion>(),
-            roi2 ? new List<HRegion> { Rectangle(50, 130, phi, 40, 8) } : new List<HRegion>());
+            new List<HRegion> { Rectangle(50, 130, phi, 40, 8), Rectangle(85, 130, 0, 40, 5) }.GetRange(0, roi2));
 
     static object Output(Heightmeasure module, string name) => module.OutPuts[name].Value;
 
@@ -152,29 +153,35 @@ public class HeightmeasureTests
         Assert.True(job.Run());
         Assert.Equal(5 / Math.Sqrt(1 + 0.02 * 0.02 + 0.01 * 0.01), (double)Output(module, "ROI2高度结果"), 3);
         Assert.Equal(0.0, Output(module, "ROI1高度结果"));
-        Assert.Equal("4.999", Output(module, "断差结果"));
+        Assert.Equal(4.999, (double)Output(module, "断差结果"), 3);
         Assert.IsType<HPose>(Output(module, "平面拟合姿态"));
         Assert.True(job.ResultsDic.ContainsKey("高度测量1"));
         Assert.Equal("4.999", Form.ROIsubHeight.TextStr);
     }
 
     [Theory]
-    [InlineData(true, 11.4, "5.900")]
-    [InlineData(false, 0, "17.300")]
-    public void WithoutDatumPlaneTheMeansOverTheRegionsGiveTheStep(bool linkRoi1, double roi1, string step)
+    [InlineData(true, 11.4, 3.75)]
+    [InlineData(false, 0, 15.15)]
+    public void WithoutDatumPlaneTheMeansOverTheRegionsGiveTheStep(bool linkRoi1, double roi1, double step)
     {
-        var (job, module) = Job(Heights(0), linkRoi1);
+        var (job, module) = Job(Heights(0), linkRoi1, roi2: 2);
         Form.cCheckPanel.Checked = false;
         Assert.True(job.Run());
         Assert.Equal(roi1, (double)Output(module, "ROI1高度结果"), 9);
-        Assert.Equal(17.3, (double)Output(module, "ROI2高度结果"), 9);
-        Assert.Equal(step, Output(module, "断差结果"));
+        Assert.Equal(15.15, (double)Output(module, "ROI2高度结果"), 9);
+        Assert.Equal(step, (double)Output(module, "断差结果"), 9);
     }
 
-    [Fact]
-    public void AnEmptyRoi2ListFailsTheRun()
+    // No ROI2 region, or a filter that drops every sample (100% from the top).
+    [Theory]
+    [InlineData(0, 0)]
+    [InlineData(1, 100)]
+    public void NoRoi2RegionOrNoSampleLeftFailsTheRun(int roi2, int n)
     {
-        var (job, module) = Job(Heights(0), roi2: false);
+        var (job, module) = Job(Heights(0), roi2: roi2);
+        module.select = DataSelect.SkipMin_m_SkipMax_n;
+        module.isPercentN = true;
+        module.n = n;
         Assert.False(job.Run());
         Assert.Equal(false, Output(module, "模块运行状态"));
     }
