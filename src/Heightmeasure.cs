@@ -285,10 +285,10 @@ namespace ZenviNo
                 UI_Heightmeasure.Instance.cCheckBoxN.Checked = false;
             }
             
-            UI_Heightmeasure.Instance.NumericUpM.Value = (double)this.m;
+            UI_Heightmeasure.Instance.NumericUpM.Value = this.m;
             // The percentage flags only change how m and n are interpreted during filtering; the
             // numbers are stored as entered.
-            UI_Heightmeasure.Instance.NumericUpN.Value = (double)this.n;
+            UI_Heightmeasure.Instance.NumericUpN.Value = this.n;
 
         }
         #region 方法
@@ -310,42 +310,40 @@ namespace ZenviNo
                 HTuple hv_Data = new HTuple();
                 // useIndexVector being non-null is what switches on recording of the original
                 // sample indices into selectIndexVector and useIndexVector.
-                bool flag = useIndexVector != null;
+                bool recordIndices = useIndexVector != null;
                 if (dataVector.Length == 0)
                 {
                     UI_Out.M_instance.Output("筛选失败", Color.Red);
                     return false;
                 }
-                int num1 = dataVector.Length;
-                hv_Data = HTuple.TupleGenConst(num1, 0);
+                int count = dataVector.Length;
                 hv_Data = dataVector.Clone();
-                // hTuple1 lists original positions in ascending order of value, so lArr[k] is the
-                // index of the k-th smallest sample.
-                HTuple hTuple1 = hv_Data.TupleSortIndex();
-                int num2;
-                int num3;
+                // hv_SortIndex lists original positions in ascending order of value, so
+                // sortIndex[k] is the index of the k-th smallest sample.
+                HTuple hv_SortIndex = hv_Data.TupleSortIndex();
+                int mCount;
+                int nCount;
                 if (this.isPercentM)
                 {
                     // In percent mode the count is truncated by integer division. With 20 samples
                     // and m = 3 it gives 60 / 100 = 0, so nothing is skipped.
-                    num2 = num1 * this.m / 100;
+                    mCount = count * this.m / 100;
                 }
                 else
                 {
-                    num2 = this.m;
+                    mCount = this.m;
                 }
                 if (this.isPercentN)
                 {
-                    num3 = num1 * this.n / 100;
+                    nCount = count * this.n / 100;
                 }
                 else
                 {
-                    num3 = this.n;
+                    nCount = this.n;
                 }
-                long[] lArr = hTuple1.LArr;
-                double[] dArr = hv_Data.DArr;
-                long length = (long)hTuple1.Length;
-                if (flag)
+                long[] sortIndex = hv_SortIndex.LArr;
+                double[] data = hv_Data.DArr;
+                if (recordIndices)
                 {
                     this.useIndexVector.Clear();
                 }
@@ -353,50 +351,50 @@ namespace ZenviNo
                 {
                     case DataSelect.ALL:
                         hv_Selected = hv_Data;
-                        if (flag)
+                        if (recordIndices)
                         {
                             this.selectIndexVector =
-                                new List<long>(CloneObject.DeepCopy<long[]>(lArr));
+                                new List<long>(CloneObject.DeepCopy<long[]>(sortIndex));
                         }
 
                         break;
                     case DataSelect.SkipMax_m_Take_n:
-                        // Walks from the largest value down. The top num2 positions are skipped,
-                        // then the next num3 are taken. With 10 samples, m = 3 and n = 5, sorted
-                        // positions 9..7 are skipped and 6..2 are kept. If num2 + num3 exceeds the
-                        // count, fewer values are kept.
-                        for (int index1 = num1 - 1; index1 >= 0; --index1)
+                        // Walks from the largest value down. The top mCount positions are skipped,
+                        // then the next nCount are taken. With 10 samples, m = 3 and n = 5, sorted
+                        // positions 9..7 are skipped and 6..2 are kept. If mCount + nCount exceeds
+                        // the count, fewer values are kept.
+                        for (int rank = count - 1; rank >= 0; --rank)
                         {
-                            if (index1 > num1 - 1 - num2)
+                            if (rank > count - 1 - mCount)
                             {
                             }
-                            else if (index1 > ((HTuple)dataVector).Length - 1 - num2 - num3)
+                            else if (rank > count - 1 - mCount - nCount)
                             {
-                                int index2 = (int)lArr[(long)index1];
-                                hv_Selected.Append(dArr[(long)index2]);
-                                if (flag)
+                                long dataIndex = sortIndex[rank];
+                                hv_Selected.Append(data[dataIndex]);
+                                if (recordIndices)
                                 {
-                                    this.selectIndexVector.Add((long)index2);
+                                    this.selectIndexVector.Add(dataIndex);
                                 }
                             }
                         }
 
                         break;
                     case DataSelect.SkipMin_m_Take_n:
-                        // Skips the num2 smallest values and keeps the next num3. With 10 samples,
+                        // Skips the mCount smallest values and keeps the next nCount. With 10 samples,
                         // m = 3 and n = 5, sorted positions 3..7 are kept.
-                        for (int index1 = 0; index1 < num1; ++index1)
+                        for (int rank = 0; rank < count; ++rank)
                         {
-                            if (index1 < num2)
+                            if (rank < mCount)
                             {
                             }
-                            else if (index1 < num2 + num3)
+                            else if (rank < mCount + nCount)
                             {
-                                int index2 = (int)lArr[(long)index1];
-                                hv_Selected.Append(dArr[(long)index2]);
-                                if (flag)
+                                long dataIndex = sortIndex[rank];
+                                hv_Selected.Append(data[dataIndex]);
+                                if (recordIndices)
                                 {
-                                    this.selectIndexVector.Add((long)index2);
+                                    this.selectIndexVector.Add(dataIndex);
                                 }
                             }
                         }
@@ -406,18 +404,18 @@ namespace ZenviNo
                         // Here n counts values dropped from the top, not values taken. With 10
                         // samples, m = 3 and n = 5, only sorted positions 3 and 4 are kept. If m +
                         // n is 10 or more, nothing is kept and the call fails below.
-                        for (int index1 = 0; index1 < num1; ++index1)
+                        for (int rank = 0; rank < count; ++rank)
                         {
-                            if (index1 < num2)
+                            if (rank < mCount)
                             {
                             }
-                            else if (index1 < num1 - num3)
+                            else if (rank < count - nCount)
                             {
-                                int index2 = (int)lArr[(long)index1];
-                                hv_Selected.Append(dArr[(long)index2]);
-                                if (flag)
+                                long dataIndex = sortIndex[rank];
+                                hv_Selected.Append(data[dataIndex]);
+                                if (recordIndices)
                                 {
-                                    this.selectIndexVector.Add((long)index2);
+                                    this.selectIndexVector.Add(dataIndex);
                                 }
                             }
                         }
@@ -434,24 +432,24 @@ namespace ZenviNo
                     return false;
                 }
 
-                HTuple hTuple2 = hv_Selected.TupleSortIndex();
-                long num4 = hTuple2.Length;
-                double num5 = -99999999.0;
+                HTuple hv_SelectedSortIndex = hv_Selected.TupleSortIndex();
+                long selectedCount = hv_SelectedSortIndex.Length;
+                double value = -99999999.0;
                 switch (this.model)
                 {
                     case ModelSelect.Max:
-                        // index3 is a position within hv_Selected, not within the original
+                        // maxIndex is a position within hv_Selected, not within the original
                         // dataVector.
-                        long index3 = hTuple2[num4 - 1L].I;
-                        num5 = (double)hv_Selected[index3];
-                        if (flag)
+                        long maxIndex = hv_SelectedSortIndex[selectedCount - 1].I;
+                        value = hv_Selected[maxIndex];
+                        if (recordIndices)
                         {
-                            useIndexVector.Add(index3);
+                            useIndexVector.Add(maxIndex);
                         }
                         break;
                     case ModelSelect.Avg:
-                        num5 = (double)hv_Selected.TupleMean();
-                        if (flag)
+                        value = hv_Selected.TupleMean();
+                        if (recordIndices)
                         {
                             // After this assignment both fields refer to the same list instance,
                             // so clearing selectIndexVector at the start of the next call also
@@ -460,15 +458,15 @@ namespace ZenviNo
                         }
                         break;
                     case ModelSelect.Min:
-                        long index4 = hTuple2[0].I;
-                        num5 = (double)hv_Selected[index4];
-                        if (flag)
+                        long minIndex = hv_SelectedSortIndex[0].I;
+                        value = hv_Selected[minIndex];
+                        if (recordIndices)
                         {
-                            this.useIndexVector.Add(index4);
+                            this.useIndexVector.Add(minIndex);
                         }
                         break;
                 }
-                result = num5;
+                result = value;
                 return true;
             }
             catch (Exception ex)
@@ -514,8 +512,7 @@ namespace ZenviNo
             
             if (!returnFlag)
                 throw new Exception("筛选失败");
-            offset = tempdata;
-            return offset;
+            return tempdata;
         }
         /// <summary>
         /// Computes two points at hv_distance on either side of the region centre, along the
@@ -580,8 +577,8 @@ namespace ZenviNo
                 this.h_deviation1 = 0;
                 // Getdata must run first: it resolves the linked image and regions and sets the x,
                 // y and z scale factors used below.
-                bool falg = Getdata();
-                if (falg == false)
+                bool flag = Getdata();
+                if (flag == false)
                 {
                     UI_Out.M_instance.Output("获取参数有误", Color.Red);
                     return false;

@@ -47,8 +47,6 @@ namespace HalconDotNet
         public HTuple Clone() => new HTuple(v);
         public void Append(HTuple tuple) => v.AddRange(tuple.v);
         public HTuple TupleConcat(HTuple tuple) => new HTuple(v.Concat(tuple.v));
-        public static HTuple TupleGenConst(HTuple length, HTuple constant) =>
-            new HTuple(Enumerable.Repeat(constant.v[0], length.I));
         public HTuple TupleSort() => new HTuple(v.OrderBy(Convert.ToDouble));
         /// <summary>The positions of the values in ascending order of value.</summary>
         public HTuple TupleSortIndex() =>
